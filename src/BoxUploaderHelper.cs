@@ -206,8 +206,8 @@ namespace BoxHelper
                         Parts = partsInSession
                     };
 
-                    // The stream position is at the end of the last part read, so the hash is
-                    // computed over whatever remains from that position.
+                    // The whole file is hashed from its start for the commit.
+                    stream.Position = 0;
                     BoxFile file = await client.FilesManager.CommitSessionAsync(commitUri, Helper.GetSha1Hash(stream), session_parts);
                     // Success is only flagged when the id is not the empty string; any earlier
                     // exception leaves bResult unchanged.
@@ -315,7 +315,8 @@ namespace BoxHelper
                     long partOffset = partSize * i;
                     Stream fileStreamPart = GetFilePart(stream, partSize, partOffset);
 
-                    //generate hash for file part
+                    //generate hash for file part, from its start
+                    fileStreamPart.Position = 0;
                     string content_sha = Helper.GetSha1Hash(fileStreamPart);
 
                     //required as stream used once for sha calculation, position becomes 0

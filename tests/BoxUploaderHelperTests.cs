@@ -108,5 +108,30 @@ namespace BoxHelper.Tests
             Assert.Equal("item_name_in_use", helper.boxResponse.ErrorCode);
             Assert.Equal(new byte[] { 9 }, File.ReadAllBytes(Stored("z.txt")));
         }
+
+        [Fact]
+        public void FileOverTwentyMegabytesIsStoredThroughChunkedSession()
+        {
+            byte[] content = new byte[BoxUploaderHelper.lChunkFileLimit + 5];
+            new Random(7).NextBytes(content);
+            BoxUploaderHelper helper = NewHelper(content, "big.bin");
+
+            Assert.True(helper.CallBoxUpload());
+            Assert.Equal(content, File.ReadAllBytes(Stored("big.bin")));
+        }
+
+        [Fact]
+        public void PartsAreCountedAndCutByPartSize()
+        {
+            BoxUploaderHelper helper = new BoxUploaderHelper();
+            Assert.Equal(1, helper.GetUploadPartsCount(32, 32));
+            Assert.Equal(2, helper.GetUploadPartsCount(60, 32));
+            Assert.Throws<Exception>(() => helper.GetUploadPartsCount(60, 0));
+
+            byte[] content = Enumerable.Range(0, 60).Select(i => (byte)i).ToArray();
+            MemoryStream stream = new MemoryStream(content);
+            Assert.Equal(content.Take(32), ((MemoryStream)BoxUploaderHelper.GetFilePart(stream, 32, 0)).ToArray());
+            Assert.Equal(content.Skip(32), ((MemoryStream)BoxUploaderHelper.GetFilePart(stream, 32, 32)).ToArray());
+        }
     }
 }
