@@ -103,9 +103,12 @@ namespace BoxHelper
             }
             catch(Exception e)
             {
-                boxResponse.ErrorStatus = "600";
-                boxResponse.ErrorMessage = e.Message;
-                boxResponse.ErrorCode = "file_not_found";
+                if (!bIsSessionExpired)
+                {
+                    boxResponse.ErrorStatus = "600";
+                    boxResponse.ErrorMessage = e.Message;
+                    boxResponse.ErrorCode = "file_not_found";
+                }
             }
             return bResult;
         }

@@ -94,6 +94,16 @@ namespace BoxHelper.Tests
         }
 
         [Fact]
+        public void PairTheAccountDoesNotHoldIsSessionExpired()
+        {
+            BoxUploaderHelper helper = NewHelper(new byte[] { 1 }, "a.txt", "stale", "stale");
+
+            Assert.False(helper.CallBoxUpload());
+            Assert.Equal("410", helper.boxResponse.ErrorStatus);
+            Assert.Equal("session_expired", helper.boxResponse.ErrorCode);
+        }
+
+        [Fact]
         public void NameTakenPastTheFirstThousandEntriesIsRefused()
         {
             foreach (int i in Enumerable.Range(0, 1000))
