@@ -42,7 +42,7 @@ namespace BoxHelper
             // The token is only checked before an upload starts, so cancelling does not stop a
             // request already under way.
             source.Cancel();
-            boxFileTask.Dispose();
+            boxFileTask?.Dispose();
             return true;
         }
 
@@ -517,7 +517,7 @@ namespace BoxHelper
                             Parent = new BoxRequestEntity { Id = "0" }
                         };
                         // Kept in a field so CancelCurrentTask can dispose it; before a
-                        // non-chunked upload starts the field is null.
+                        // non-chunked upload starts the field is null and nothing is disposed.
                         boxFileTask= client.FilesManager.UploadAsync(filerequest, stream);
                         boxFileTask.Wait();
                         file = boxFileTask.Result;

@@ -120,6 +120,16 @@ namespace BoxHelper.Tests
         }
 
         [Fact]
+        public void CancelBeforeUploadReturnsTrueAndStoresNothing()
+        {
+            BoxUploaderHelper helper = NewHelper(new byte[] { 1 }, "a.txt");
+
+            Assert.True(helper.CancelCurrentTask());
+            Assert.False(helper.CallBoxUpload());
+            Assert.Empty(Directory.GetFiles(Path.Combine(strRoot, "0")));
+        }
+
+        [Fact]
         public void FileOverTwentyMegabytesIsStoredThroughChunkedSession()
         {
             byte[] content = new byte[BoxUploaderHelper.lChunkFileLimit + 5];
