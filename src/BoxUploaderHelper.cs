@@ -23,6 +23,7 @@ namespace BoxHelper
         private CancellationTokenSource source; //Used for CancleToken implementations.
         private Task<BoxFile> boxFileTask; //Used for CancleToken implementations.
         private bool bIsSessionExpired; //If session expired this flag will be true.
+        private bool bIsUploadRestarted; //If the upload was run again after a token refresh this flag will be true.
         
         public BoxUploaderHelper()
         {
@@ -42,7 +43,8 @@ namespace BoxHelper
             // The token is only checked before an upload starts, so cancelling does not stop a
             // request already under way.
             source.Cancel();
-            boxFileTask?.Dispose();
+            if (boxFileTask != null && boxFileTask.IsCompleted)
+                boxFileTask.Dispose();
             return true;
         }
 
@@ -69,17 +71,19 @@ namespace BoxHelper
                 // beyond that is not detected and no timestamp is added.
                 Task<string> fileId = GetFileId("0", boxArgs.OutputFileName, client);
                 fileId.Wait();
+                // The refreshed session's handler has already run the whole upload.
+                if (bIsUploadRestarted)
+                    return bResult;
                 string strFileId = fileId.Result;
                 if (strFileId != null)
                 {
                     DateTime currentTime = DateTime.Now;
-                    // Parts are not zero-padded, so 5 March 2024 at 09:07:03 gives "532024_973";
-                    // different times can yield the same suffix.
-                    string currentDateTime = currentTime.Day.ToString() + currentTime.Month.ToString() + currentTime.Year.ToString() + "_"
-                                              + currentTime.Hour.ToString() + currentTime.Minute.ToString() + currentTime.Second.ToString();
+                    // Parts are zero-padded, so 5 March 2024 at 09:07:03 gives "05032024_090703".
+                    string currentDateTime = currentTime.Day.ToString("D2") + currentTime.Month.ToString("D2") + currentTime.Year.ToString() + "_"
+                                              + currentTime.Hour.ToString("D2") + currentTime.Minute.ToString("D2") + currentTime.Second.ToString("D2");
                     // Without an extension the whole name is kept and the suffix is appended, e.g.
-                    // "report" becomes "report_532024_973"; with one, "a.txt" becomes
-                    // "a_532024_973.txt".
+                    // "report" becomes "report_05032024_090703"; with one, "a.txt" becomes
+                    // "a_05032024_090703.txt".
                     int iExtIndex = boxArgs.OutputFileName.LastIndexOf(".");
                     if (iExtIndex < 0)
                         iExtIndex = boxArgs.OutputFileName.Length;
@@ -140,8 +144,9 @@ namespace BoxHelper
             boxArgs.RefreshToken = e.Session.RefreshToken;
             boxArgs.AccessTokenChanged = true;
             // Restarts the whole upload with the new tokens; the outcome lands in bResult and
-            // boxResponse shared with the outer call.
+            // boxResponse shared with the outer call, which then returns it.
             CallBoxUpload();
+            bIsUploadRestarted = true;
         }
 
         /// <summary>
@@ -167,7 +172,7 @@ namespace BoxHelper
         {
             try
             {
-                using (FileStream stream = new FileStream(boxArgs.FilePath, FileMode.Open))
+                using (FileStream stream = new FileStream(boxArgs.FilePath, FileMode.Open, FileAccess.Read))
                 {
                     FileInfo info = new FileInfo(boxArgs.FilePath);
                     long fileSize = info.Length;
@@ -196,6 +201,9 @@ namespace BoxHelper
                     //upload chunks
                     List<BoxUploadPartResponse> uploadResponse =
                         UploadPartsInSession(uploadPartsUri, numberOfParts, partSize, stream, fileSize, client);
+                    // A failed part has recorded its error; the session is not committed.
+                    if (uploadResponse.Count < numberOfParts)
+                        return;
 
                     //commit session to Box API
                     List<BoxSessionPartInfo> partsInSession = new List<BoxSessionPartInfo>();
@@ -257,9 +265,9 @@ namespace BoxHelper
                 if (e != null)
                 {
                     BoxError error = e.Error;
-                    boxResponse.ErrorCode = error.Code;
-                    boxResponse.ErrorStatus = error.Status;
-                    boxResponse.ErrorMessage = error.Message;
+                    boxResponse.ErrorCode = error?.Code ?? "error_occured";
+                    boxResponse.ErrorStatus = error?.Status ?? e.StatusCode.ToString();
+                    boxResponse.ErrorMessage = error?.Message ?? e.Message;
                 }
             }
             catch (Exception e)
@@ -379,13 +387,13 @@ namespace BoxHelper
                         {
                             boxResponse.ErrorCode = error.Code;
                             boxResponse.ErrorStatus = error.Status;
-                            boxResponse.ErrorMessage = error.Status;
+                            boxResponse.ErrorMessage = error.Message;
                         }
                     }
                     else
                     {
-                        boxResponse.ErrorCode = "600";
-                        boxResponse.ErrorStatus = "error_occured";
+                        boxResponse.ErrorCode = "error_occured";
+                        boxResponse.ErrorStatus = "600";
                         boxResponse.ErrorMessage = e.Message;
                     }
                 }
@@ -399,8 +407,7 @@ namespace BoxHelper
                 boxResponse.ErrorCode = "600";
                 boxResponse.ErrorMessage = e.Message;
             }
-            // On an error the list holds only the parts uploaded so far, and the commit still runs
-            // with them.
+            // On an error the list holds only the parts uploaded so far, and they are not committed.
             return boxUploadResponse;
         }
 
@@ -509,15 +516,15 @@ namespace BoxHelper
                 if (!cancelToken.IsCancellationRequested)
                 {
                     BoxFile file = new BoxFile();
-                    using (FileStream stream = new FileStream(boxArgs.FilePath, FileMode.Open))
+                    using (FileStream stream = new FileStream(boxArgs.FilePath, FileMode.Open, FileAccess.Read))
                     {
                         var filerequest = new BoxFileRequest
                         {
                             Name = boxArgs.OutputFileName,
                             Parent = new BoxRequestEntity { Id = "0" }
                         };
-                        // Kept in a field so CancelCurrentTask can dispose it; before a
-                        // non-chunked upload starts the field is null and nothing is disposed.
+                        // Kept in a field so CancelCurrentTask can dispose it once it has completed;
+                        // before a non-chunked upload starts the field is null and nothing is disposed.
                         boxFileTask= client.FilesManager.UploadAsync(filerequest, stream);
                         boxFileTask.Wait();
                         file = boxFileTask.Result;
@@ -557,9 +564,9 @@ namespace BoxHelper
                 if (e != null)
                 {
                     BoxError error = e.Error;
-                    boxResponse.ErrorCode = error.Code;
-                    boxResponse.ErrorStatus = error.Status;
-                    boxResponse.ErrorMessage = error.Message;
+                    boxResponse.ErrorCode = error?.Code ?? "error_occured";
+                    boxResponse.ErrorStatus = error?.Status ?? e.StatusCode.ToString();
+                    boxResponse.ErrorMessage = error?.Message ?? e.Message;
                 }
             }
             catch (Exception e)

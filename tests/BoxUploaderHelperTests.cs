@@ -52,6 +52,7 @@ namespace BoxHelper.Tests
         public void SmallFileIsStoredWithTheSameBytes()
         {
             BoxUploaderHelper helper = NewHelper(new byte[] { 1, 2, 3 }, "a.txt");
+            File.SetAttributes(helper.boxArgs.FilePath, FileAttributes.ReadOnly);
 
             Assert.True(helper.CallBoxUpload());
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Stored("a.txt")));
@@ -91,6 +92,7 @@ namespace BoxHelper.Tests
             Assert.True(helper.boxArgs.AccessTokenChanged);
             Assert.Equal(File.ReadAllLines(Path.Combine(strRoot, "tokens")), new[] { helper.boxArgs.AccessToken, helper.boxArgs.RefreshToken });
             Assert.Equal(new byte[] { 4, 5 }, File.ReadAllBytes(Stored("a.txt")));
+            Assert.Single(Directory.GetFiles(Path.Combine(strRoot, "0")));
         }
 
         [Fact]
