@@ -176,12 +176,10 @@ namespace BoxHelper
                 {
                     FileInfo info = new FileInfo(boxArgs.FilePath);
                     long fileSize = info.Length;
-                    string folderId = "0";
-                    string fileName = boxArgs.OutputFileName;
                     BoxFileUploadSessionRequest request = new BoxFileUploadSessionRequest()
                     {
-                        FolderId = folderId,
-                        FileName = fileName,
+                        FolderId = "0",
+                        FileName = boxArgs.OutputFileName,
                         FileSize = fileSize
                     };
 
@@ -446,7 +444,7 @@ namespace BoxHelper
             // 32-byte parts gives 1 plus 1 for the remainder, so 2.
             if (partSize != totalSize)
             {
-                numberOfParts = Convert.ToInt32((totalSize / partSize));
+                numberOfParts = Convert.ToInt32(totalSize / partSize);
                 if (totalSize % partSize != 0)
                     numberOfParts++;
             }
@@ -515,7 +513,6 @@ namespace BoxHelper
             {
                 if (!cancelToken.IsCancellationRequested)
                 {
-                    BoxFile file = new BoxFile();
                     using (FileStream stream = new FileStream(boxArgs.FilePath, FileMode.Open, FileAccess.Read))
                     {
                         var filerequest = new BoxFileRequest
@@ -527,7 +524,7 @@ namespace BoxHelper
                         // before a non-chunked upload starts the field is null and nothing is disposed.
                         boxFileTask= client.FilesManager.UploadAsync(filerequest, stream);
                         boxFileTask.Wait();
-                        file = boxFileTask.Result;
+                        BoxFile file = boxFileTask.Result;
                         if ( "" != file.Id)
                         {
                             bResult = true;
